@@ -67,10 +67,9 @@ internal class Program
         byte[] tagBytes    = ciphertext[^16..];
 
         // Derive key
-        byte[] key = Array.Empty<byte>();
+        byte[] key = new byte[32];
         try
         {
-            key = new byte[32];
             // Iteration count, hash and 32-byte key length must equal the encrypting side's, or
             // every password fails as a tag mismatch.
             Rfc2898DeriveBytes.Pbkdf2(
